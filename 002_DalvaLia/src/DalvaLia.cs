@@ -1,0 +1,3 @@
+using Rhino.PlugIns;
+using DalvaLia.Services;
+namespace DalvaLia { public class DalvaLiaPlugin:PlugIn{ public DalvaLiaPlugin(){Instance=this;} public static DalvaLiaPlugin Instance{get;private set;} public override PlugInLoadTime LoadTime=>PlugInLoadTime.AtStartup; protected override LoadReturnCode OnLoad(ref string errorMessage){try{ QuanelinLogger.Info("DalvaLia loaded. Version=1.0.0");QuanelinLogger.Info("Run command: Quanelin");QuanelinLogger.Info("P4D-32328 toolbar command registration: LoadTime=AtStartup."); } catch(System.Exception ex){ errorMessage=ex.Message; return LoadReturnCode.ErrorShowDialog;} return LoadReturnCode.Success; } } }
