@@ -523,7 +523,7 @@ namespace DalvaLia.UI
                 Margin = new Thickness(0, 0, 0, 10)
             };
             _ownedByMeFilterButton = CreatePortfolioFilterButton("Owned by me", Quanelin.Core.Models.ProjectPortfolioScope.OwnedByMe, 112);
-            _privateFilterButton = CreatePortfolioFilterButton("Private", Quanelin.Core.Models.ProjectPortfolioScope.PrivateToMe, 82);
+            _privateFilterButton = CreatePortfolioFilterButton("Private", Quanelin.Core.Models.ProjectPortfolioScope.Private, 82);
             _allFilterButton = CreatePortfolioFilterButton("All", Quanelin.Core.Models.ProjectPortfolioScope.All, 62);
             _sharedWithMeFilterButton = CreatePortfolioFilterButton("Shared with me", Quanelin.Core.Models.ProjectPortfolioScope.SharedWithMe, 132);
             portfolioButtons.Children.Add(_ownedByMeFilterButton);
@@ -852,7 +852,7 @@ namespace DalvaLia.UI
         private void UpdatePortfolioScopeButtonVisuals()
         {
             ApplyPortfolioScopeButtonVisual(_ownedByMeFilterButton, Quanelin.Core.Models.ProjectPortfolioScope.OwnedByMe);
-            ApplyPortfolioScopeButtonVisual(_privateFilterButton, Quanelin.Core.Models.ProjectPortfolioScope.PrivateToMe);
+            ApplyPortfolioScopeButtonVisual(_privateFilterButton, Quanelin.Core.Models.ProjectPortfolioScope.Private);
             ApplyPortfolioScopeButtonVisual(_allFilterButton, Quanelin.Core.Models.ProjectPortfolioScope.All);
             ApplyPortfolioScopeButtonVisual(_sharedWithMeFilterButton, Quanelin.Core.Models.ProjectPortfolioScope.SharedWithMe);
         }
