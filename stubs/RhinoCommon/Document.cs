@@ -21,7 +21,7 @@ namespace Rhino
         }
 
         public static RhinoDoc ActiveDoc { get; internal set; }
-        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAbsoluteTolerance { get; } = 0.001;
         public ObjectTable Objects { get; } = new ObjectTable();
         public LayerTable Layers { get; } = new LayerTable();
         public MaterialTable Materials { get; } = new MaterialTable();
@@ -119,7 +119,6 @@ namespace Rhino.DocObjects
     public sealed class Layer
     {
         public string Name { get; set; }
-        internal Color Color { get; set; }
     }
 
     public sealed class Material
@@ -160,7 +159,7 @@ namespace Rhino.DocObjects.Tables
 
     public sealed class LayerTable
     {
-        private readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default", Color = Color.Black } };
+        private readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default" } };
 
         public int CurrentLayerIndex { get; set; }
         public int Count => _layers.Count;
@@ -172,7 +171,7 @@ namespace Rhino.DocObjects.Tables
         public int Add(string layerName, Color layerColor)
         {
             if (string.IsNullOrWhiteSpace(layerName) || Find(layerName, true) >= 0) return -1;
-            _layers.Add(new Layer { Name = layerName, Color = layerColor });
+            _layers.Add(new Layer { Name = layerName });
             return _layers.Count - 1;
         }
     }

@@ -20,6 +20,7 @@ namespace Rhino.Runtime
 
 namespace Rhino.FileIO
 {
+    // The mapper imports this namespace; nothing in it is called.
     internal static class FileIONamespace
     {
     }

@@ -43,12 +43,12 @@ namespace DalvaLia.Tests
         }
 
         [Fact]
-        public void SsoSignsInThroughTheBrowserCallback_AndAnUnknownUserIsRefused()
+        public async Task SsoSignsInThroughTheBrowserCallback_AndAnUnknownUserIsRefused()
         {
             AuthDto auth = SsoAsBrowser("ben@company.example");
             Assert.Equal("ben@company.example", auth.Email);
             Assert.Equal("user-ben", auth.GetUserId());
-            Assert.Single(new QuanelinApiClient(auth).GetScenariosAsync("prj-river").GetAwaiter().GetResult(), s => s.Baseline);
+            Assert.Single(await new QuanelinApiClient(auth).GetScenariosAsync("prj-river"), s => s.Baseline);
 
             var error = Assert.Throws<InvalidOperationException>(() => SsoAsBrowser("nobody@company.example"));
             Assert.Contains("access_denied", error.Message);
@@ -97,32 +97,32 @@ namespace DalvaLia.Tests
         }
 
         [Fact]
-        public void ProjectScenariosAndModelsAreFetched_AndAnUnknownModelFails()
+        public async Task ProjectScenariosAndModelsAreFetched_AndAnUnknownModelFails()
         {
             var client = new QuanelinApiClient(SignIn("anna@company.example", "anna-pass-1"));
 
-            List<Scenario> scenarios = client.GetScenariosAsync("prj-river").GetAwaiter().GetResult();
+            List<Scenario> scenarios = await client.GetScenariosAsync("prj-river");
             Assert.Equal(new[] { "scn-river-base", "scn-river-alt" }, scenarios.Select(s => s.Id));
             Assert.Equal("site-river-01", scenarios[0].ModelId);
 
-            JObject model = JObject.Parse(client.GetModelRawJsonAsync("site-river-01").GetAwaiter().GetResult());
+            JObject model = JObject.Parse(await client.GetModelRawJsonAsync("site-river-01"));
             Assert.NotEmpty(model);
 
-            var error = Assert.Throws<HttpRequestException>(() => client.GetModelRawJsonAsync("no-such-model").GetAwaiter().GetResult());
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => client.GetModelRawJsonAsync("no-such-model"));
             Assert.Contains("404", error.Message);
         }
 
         [Fact]
-        public void BuildingAccessGateRefusesWithTheTenantsMessage_AndWhenItsRecordCannotBeRead()
+        public async Task BuildingAccessGateRefusesWithTheTenantsMessage_AndWhenItsRecordCannotBeRead()
         {
             AuthDto auth = SignIn("anna@company.example", "anna-pass-1");
 
-            var refused = new AccessBuildingConfigService().EvaluateAccessAsync(auth).GetAwaiter().GetResult();
+            var refused = await new AccessBuildingConfigService().EvaluateAccessAsync(auth);
             Assert.False(refused.CanAccess);
             Assert.Equal("Access Building(s) is not part of your Quanelin licence. Please contact the Quanelin team.", refused.DisabledMessage);
 
             var unknownSession = new AuthDto { TenantInfo = auth.TenantInfo, Email = auth.Email, IdToken = "not-issued", LocalId = auth.LocalId };
-            var unreadable = new AccessBuildingConfigService().EvaluateAccessAsync(unknownSession).GetAwaiter().GetResult();
+            var unreadable = await new AccessBuildingConfigService().EvaluateAccessAsync(unknownSession);
             Assert.False(unreadable.CanAccess);
             Assert.Contains("401", unreadable.Reason);
         }

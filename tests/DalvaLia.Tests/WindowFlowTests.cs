@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using DalvaLia.Models;
 using DalvaLia.Services;
 using DalvaLia.Services.Events;
@@ -161,11 +162,11 @@ namespace DalvaLia.Tests
         }
 
         [Fact]
-        public void AccessBuildingsIsRefusedByTheGate_AndBehindItTheSolvedBuildingsAreListed()
+        public async Task AccessBuildingsIsRefusedByTheGate_AndBehindItTheSolvedBuildingsAreListed()
         {
             OpenScenario("prj-river", "scn-river-base");
 
-            Assert.False(new AccessBuildingConfigService().EvaluateAccessAsync(State.Auth).GetAwaiter().GetResult().CanAccess);
+            Assert.False((await new AccessBuildingConfigService().EvaluateAccessAsync(State.Auth)).CanAccess);
 
             AccessBuildings();
             QuanelinBuildingDto building = Assert.Single(State.Buildings);
