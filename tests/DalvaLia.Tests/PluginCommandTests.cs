@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DalvaLia.Models;
 using DalvaLia.Services;
 using Rhino;
 using Rhino.DocObjects;
@@ -72,6 +73,47 @@ namespace DalvaLia.Tests
 
             RhinoApp.RunScript("_QuanelinGenerateModel", false);
             Assert.Equal(5, Doc.Objects.Count());
+        }
+
+        /// <summary>The bounding box of the generated object with this quanelin:id, as "min .. max".</summary>
+        private static string Bounds(string id)
+        {
+            List<Point3d> points = Doc.Objects.Single(o => o.Attributes.GetUserString("quanelin:id") == id).Geometry.Points.ToList();
+            return new Point3d(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)) + " .. " +
+                new Point3d(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
+        }
+
+        [Fact]
+        public void GenerateModelBuildsALoadedElementArrayWhereItsProfilesAndFramesPutIt()
+        {
+            QuanelinModelDto model = QuanelinJsonModelLoader.LoadFromJson(@"[
+                { 'id': 'upper', 'type': 'equipment', 'nature': 'services', 'geometry': { 'primary': { 'type': 'extrusion', 'value': { 'depth': 2,
+                    'profile': { 'outerLoop': [ { 'X': 0, 'Y': 0, 'Z': 0 }, { 'X': 3, 'Y': 0, 'Z': 0 }, { 'X': 3, 'Y': 1, 'Z': 0 }, { 'X': 0, 'Y': 1, 'Z': 0 } ] } } } } },
+                { 'id': 'sideways', 'type': 'equipment', 'nature': 'services', 'geometry': { 'primary': { 'type': 'extrusion2d', 'value': { 'depth': 1,
+                    'profile': { 'outerLoop': [ { 'x': 0, 'y': 0 }, { 'x': 0, 'y': 1 }, { 'x': 1, 'y': 1 }, { 'x': 1, 'y': 0 } ] } } },
+                    'placement': { 'type': 'plane3d', 'value': { 'origin': { 'x': 10, 'y': 0, 'z': 0 }, 'xAxis': { 'x': 0, 'y': 1, 'z': 0 }, 'yAxis': { 'x': 0, 'y': 0, 'z': 1 }, 'zAxis': { 'x': 1, 'y': 0, 'z': 0 } } } } },
+                { 'id': 'wall', 'type': 'wall', 'nature': 'structural', 'geometry': { 'primary': { 'type': 'extrusion2d', 'value': { 'depth': 3,
+                    'profile': { 'outerLoop': [ { 'x': 0, 'y': 0 }, { 'x': 4, 'y': 0 }, { 'x': 4, 'y': 0.2 }, { 'x': 0, 'y': 0.2 } ] } } },
+                    'placement': { 'type': 'plane3d', 'value': { 'origin': { 'x': 20, 'y': 5, 'z': 0 }, 'zAxis': { 'x': 0, 'y': 0, 'z': 1 } } } } },
+                { 'id': 'cap', 'type': 'pileCap', 'nature': 'structural', 'geometry': { 'primary': { 'type': 'extrusion2d', 'value': { 'depth': 0,
+                    'profile': { 'outerLoop': [ { 'x': 0, 'y': 0 }, { 'x': 2, 'y': 0 }, { 'x': 2, 'y': 1 }, { 'x': 0, 'y': 1 } ] } } } } }
+            ]");
+            StartWithSampleModel();
+            QuanelinRuntimeState.Current.CurrentModel = model;
+
+            Assert.True(RhinoApp.RunScript("_QuanelinGenerateModel", false));
+            // Upper-case coordinates are read.
+            Assert.Equal("0,0,0 .. 3,1,2", Bounds("upper"));
+            // A sideways frame whose profile winds against its Z still extrudes along that Z.
+            Assert.Equal("10,0,0 .. 11,1,1", Bounds("sideways"));
+            // A wall with only a placement frame stands in it, here and in the Structural wall flow.
+            Assert.Equal("20,5,0 .. 24,5.2,3", Bounds("wall"));
+            // The cap's length runs along X, as its profile does.
+            Assert.Equal("-1,-0.5,-0.5 .. 1,0.5,0", Bounds("cap"));
+
+            QuanelinRuntimeState.Current.RequestedGenerationDisciplineFilter = QuanelinGenerationDisciplineFilter.Structural;
+            RhinoApp.RunScript("_QuanelinGenerateModel", false);
+            Assert.Equal("20,5,0 .. 24,5.2,3", Bounds("wall"));
         }
 
         [Fact]

@@ -130,6 +130,10 @@ namespace DalvaLia.Services
         {
             if (root == null) return null;
 
+            // A bare top-level array is the elements list itself, with no relationships beside it.
+            if (root.Type == JTokenType.Array)
+                return null;
+
             var direct = root["relationships"] as JArray;
             if (direct != null) return direct;
 

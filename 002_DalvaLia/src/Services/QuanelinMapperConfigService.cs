@@ -160,7 +160,7 @@ namespace DalvaLia.Services
             element.MapperConfigMatched = true;
             // When the rule's nature differs from the element's, the match could only have come
             // from the generic fallback, so it is flagged.
-            if (!string.IsNullOrWhiteSpace(mapping.FromType?.Nature) && !string.Equals(mapping.FromType.Nature, element.Nature, StringComparison.OrdinalIgnoreCase))
+            if (!Matches(mapping.FromType?.Nature, element.Nature))
             {
                 AddMetadata(element, "quanelin:mapperConfig:natureFallback", "true");
             }

@@ -175,13 +175,17 @@ namespace DalvaLia.Services
         {
             if (project == null)
                 return;
-            // The id comparison ignores case. Reselecting the same project keeps the loaded model
-            // and buildings, while switching projects clears them.
+            // The id comparison ignores case. Reselecting the same project keeps the loaded
+            // scenarios, model and buildings, while switching projects clears them.
             bool changed = !string.Equals(SelectedProjectId, project.Id, StringComparison.OrdinalIgnoreCase);
             SelectedProjectId = project.Id;
             SelectedProjectName = project.Name;
             if (changed)
             {
+                Scenarios.Clear();
+                SelectedScenarioId = null;
+                SelectedScenarioName = null;
+                SelectedModelId = null;
                 CurrentModel = null;
                 CurrentSiteModel = null;
                 Buildings.Clear();

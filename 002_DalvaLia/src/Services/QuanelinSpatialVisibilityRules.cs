@@ -174,10 +174,14 @@ namespace DalvaLia.Services
             }
 
             // Used only when the walk ends without a storey; the Revit parent storey wins over
-            // StoreyId, and the result must still pass IsStorey.
+            // StoreyId when it is a storey, and the result must still pass IsStorey.
             QuanelinElementDto revitParent = model.GetElementById(
-                element.RevitParentStoreyId) ??
-                model.GetElementById(element.StoreyId);
+                element.RevitParentStoreyId);
+            if (!IsStorey(revitParent))
+            {
+                revitParent = model.GetElementById(element.StoreyId);
+            }
+
             return IsStorey(revitParent) ? revitParent : null;
         }
 

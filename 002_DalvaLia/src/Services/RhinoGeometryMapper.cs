@@ -1992,11 +1992,10 @@ namespace DalvaLia.Services
                 return null;
             }
 
-            // Without a hierarchy placement, the identity transform is used. The profile is then
-            // taken as already in world coordinates.
+            // Without a hierarchy placement, the element's own placement is used.
             Transform world = element.HasHierarchyPlacement
                 ? DalvaLia.Services.Geometry.RhinoGeometryTransform.ForHierarchy(element)
-                : Transform.Identity;
+                : DalvaLia.Services.Geometry.RhinoGeometryTransform.ForElement(element);
 
             return CreateSourceExtrusion2dBrep(element, world);
         }
@@ -2022,7 +2021,7 @@ namespace DalvaLia.Services
 
             Transform world = element.HasHierarchyPlacement
                 ? DalvaLia.Services.Geometry.RhinoGeometryTransform.ForHierarchy(element)
-                : Transform.Identity;
+                : DalvaLia.Services.Geometry.RhinoGeometryTransform.ForElement(element);
 
             var base0 = new List<Point3d>();
             var base1 = new List<Point3d>();
@@ -2968,10 +2967,10 @@ namespace DalvaLia.Services
                 double maxY = profile.Max(p => p.Y);
 
                 // The profile bounding box fills only the dimensions still missing. X extent
-                // becomes width and Y extent becomes length. For example, a profile spanning X
-                // 0..2 and Y 0..3 gives width 2 and length 3.
-                if (width <= 0.001 && maxX > minX) width = maxX - minX;
-                if (length <= 0.001 && maxY > minY) length = maxY - minY;
+                // becomes length and Y extent becomes width, as the cap box lays them out. For
+                // example, a profile spanning X 0..2 and Y 0..3 gives length 2 and width 3.
+                if (length <= 0.001 && maxX > minX) length = maxX - minX;
+                if (width <= 0.001 && maxY > minY) width = maxY - minY;
                 if (height <= 0.001 && profileDepth > 0.001) height = profileDepth;
             }
 

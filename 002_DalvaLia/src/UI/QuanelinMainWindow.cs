@@ -1785,6 +1785,14 @@ namespace DalvaLia.UI
                 return;
             }
 
+            // The project list stays enabled while busy, so a second open is refused here rather
+            // than by BeginUiOperation throwing outside the handler's try.
+            if (_activeOperationCts != null)
+            {
+                QuanelinLogger.Warn("Another QUANELIN operation is already running. Please wait or cancel it first.");
+                return;
+            }
+
             if (_projectList == null || _projectList.SelectedItem == null)
             {
                 QuanelinLogger.Warn("Please select a QUANELIN project first.");

@@ -90,8 +90,7 @@ namespace DalvaLia.Services.Geometry
                 return new QuanelinVector3Dto { X = defaultX, Y = defaultY, Z = defaultZ };
             }
 
-            // Only lowercase x/y/z are read afterwards; an object with just uppercase "X" skips
-            // the unwrap and yields the defaults.
+            // Lowercase x/y/z are read first, then uppercase X/Y/Z.
             if (obj["x"] == null && obj["X"] == null)
             {
                 var nested = obj["value"] as JObject;
@@ -103,9 +102,9 @@ namespace DalvaLia.Services.Geometry
 
             return new QuanelinVector3Dto
             {
-                X = ReadScalar(obj["x"], defaultX),
-                Y = ReadScalar(obj["y"], defaultY),
-                Z = ReadScalar(obj["z"], defaultZ)
+                X = ReadScalar(obj["x"] ?? obj["X"], defaultX),
+                Y = ReadScalar(obj["y"] ?? obj["Y"], defaultY),
+                Z = ReadScalar(obj["z"] ?? obj["Z"], defaultZ)
             };
         }
 

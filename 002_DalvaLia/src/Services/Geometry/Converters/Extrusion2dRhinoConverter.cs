@@ -141,13 +141,12 @@ namespace DalvaLia.Services.Geometry.Converters
             if (Rhino.Geometry.Vector3d.Multiply(normal, transformedLocalZ) < 0)
             {
                 normal = -normal;
-                flipped = true;
             }
             if (Rhino.Geometry.Vector3d.Multiply(normal, Rhino.Geometry.Vector3d.ZAxis) < -0.1)
             {
                 normal = -normal;
-                // The second reversal toggles flipped, so two reversals cancel out.
-                flipped = !flipped;
+                // Only this reversal turns the normal against local Z.
+                flipped = true;
             }
             return normal;
         }
