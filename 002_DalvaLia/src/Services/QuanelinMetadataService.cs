@@ -18,7 +18,7 @@ namespace DalvaLia.Services
             if (attributes == null) throw new ArgumentNullException(nameof(attributes));
             if (element == null) throw new ArgumentNullException(nameof(element));
 
-            // P4D-33658: Every generated Rhino object must always carry its stable QUANELIN identity,
+            // Every generated Rhino object must always carry its stable QUANELIN identity,
             // even when the receive operation is using a compact scalar-only metadata profile.
             Set(attributes, "quanelin:generated", "true");
             Set(attributes, "quanelin:id", element.Id);

@@ -75,8 +75,8 @@ namespace DalvaLia.Services
             var layerCache = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var materialCache = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int spatialLoggedCount = 0;
-            int p4d33751RoofApartmentCreated = 0;
-            int p4d33751StoreyLogged = 0;
+            int roofApartmentObjectsCreated = 0;
+            int storeyLoggedCount = 0;
             int minimalMetadataCreated = 0;
             int standardMetadataCreated = 0;
             int foundationPilesCreated = 0;
@@ -91,9 +91,9 @@ namespace DalvaLia.Services
             var prototypeExpander = new DalvaLia.Services.Geometry.RhinoPrototypeExpansionService(model);
             int expandedPrototypeOccurrences = 0;
             int prototypeChildrenCreated = 0;
-            int p4d33751P4D33643Skipped = 0;
-            int p4d33751SkippedElements = 0;
-            int p4d33751PrototypeChildrenSkipped = 0;
+            int typeFilteredElements = 0;
+            int spatialFilteredElements = 0;
+            int prototypeChildrenSkipped = 0;
             long createGeometryTicks = 0L;
             long documentAddTicks = 0L;
 
@@ -143,14 +143,14 @@ namespace DalvaLia.Services
 
                     try
                     {
-                        // The P4D-33643 type filter runs before prototype expansion. Excluded
+                        // The type filter runs before prototype expansion. Excluded
                         // occurrence roots never expand, and their children are filtered the same
                         // way below.
-                        if (IsP4D33643FilteredElement(element))
+                        if (IsTypeFilteredElement(element))
                         {
                             skippedCount++;
-                            p4d33751P4D33643Skipped++;
-                            if (p4d33751P4D33643Skipped <= 20 || p4d33751P4D33643Skipped % 100 == 0)
+                            typeFilteredElements++;
+                            if (typeFilteredElements <= 20 || typeFilteredElements % 100 == 0)
                             {
                                 QuanelinLogger.Info("[P4D-33643][Filter] Excluding Rhino element: " + (element.Name ?? element.Id) + " (" + element.Type + "; nature=" + element.Nature + ").");
                             }
@@ -170,16 +170,16 @@ namespace DalvaLia.Services
                                 // Expanded children are checked against hidden, type and
                                 // discipline filters on their own, because the occurrence root's
                                 // checks do not cover them.
-                                if (prototypeSource == null || prototypeSource.IsHidden || IsP4D33643FilteredElement(prototypeSource) || !MatchesDisciplineFilter(prototypeSource, options))
+                                if (prototypeSource == null || prototypeSource.IsHidden || IsTypeFilteredElement(prototypeSource) || !MatchesDisciplineFilter(prototypeSource, options))
                                 {
                                     continue;
                                 }
 
                                 string prototypeChildSkipReason;
-                                if (ShouldSkipP4D33751PrototypeChild(model, element, prototypeSource, out prototypeChildSkipReason))
+                                if (ShouldSkipPrototypeChild(model, element, prototypeSource, out prototypeChildSkipReason))
                                 {
-                                    p4d33751PrototypeChildrenSkipped++;
-                                    if (p4d33751PrototypeChildrenSkipped <= 30 || p4d33751PrototypeChildrenSkipped % 100 == 0)
+                                    prototypeChildrenSkipped++;
+                                    if (prototypeChildrenSkipped <= 30 || prototypeChildrenSkipped % 100 == 0)
                                     {
                                         QuanelinLogger.Info("[P4D-33751][PrototypeFilter] occurrence=" + (element.Name ?? element.Id) + "; child=" + (prototypeSource.Name ?? prototypeSource.Id) + "; reason=" + prototypeChildSkipReason);
                                     }
@@ -187,11 +187,11 @@ namespace DalvaLia.Services
                                 }
 
                                 string prototypeSkipReason;
-                                // Children blocked by the general P4D-33751 rule share the
+                                // Children blocked by the general spatial rule share the
                                 // prototype-child counter but are not logged.
-                                if (ShouldSkipP4D33751Element(model, prototypeSource, out prototypeSkipReason))
+                                if (ShouldSkipSpatialElement(model, prototypeSource, out prototypeSkipReason))
                                 {
-                                    p4d33751PrototypeChildrenSkipped++;
+                                    prototypeChildrenSkipped++;
                                     continue;
                                 }
 
@@ -261,17 +261,17 @@ namespace DalvaLia.Services
                             }
                         }
 
-                        string p4d33751SkipReason;
-                        // The P4D-33751 filter runs before the discipline filter, so its skips are
+                        string spatialSkipReason;
+                        // The spatial filter runs before the discipline filter, so its skips are
                         // counted separately even when the discipline would also have excluded the
                         // element.
-                        if (ShouldSkipP4D33751Element(model, element, out p4d33751SkipReason))
+                        if (ShouldSkipSpatialElement(model, element, out spatialSkipReason))
                         {
                             skippedCount++;
-                            p4d33751SkippedElements++;
-                            if (p4d33751SkippedElements <= 30 || p4d33751SkippedElements % 100 == 0)
+                            spatialFilteredElements++;
+                            if (spatialFilteredElements <= 30 || spatialFilteredElements % 100 == 0)
                             {
-                                QuanelinLogger.Info($"[P4D-33751][Filter] Excluding Rhino element: {element.Name ?? element.Id} ({element.Type}; nature={element.Nature}). Reason={p4d33751SkipReason}");
+                                QuanelinLogger.Info($"[P4D-33751][Filter] Excluding Rhino element: {element.Name ?? element.Id} ({element.Type}; nature={element.Nature}). Reason={spatialSkipReason}");
                             }
                             ReportGenerationProgress(options, processedElementCount, totalElementCount, createdCount, skippedCount, element, progressInterval);
                             continue;
@@ -395,8 +395,8 @@ namespace DalvaLia.Services
                         // Roof apartment objects are counted by created object, not by element.
                         if (QuanelinSpatialVisibilityRules.IsApartmentConfiguration(element) && QuanelinSpatialVisibilityRules.IsRoofStorey(QuanelinSpatialVisibilityRules.FindPlacementStorey(model, element)))
                         {
-                            p4d33751RoofApartmentCreated += createdForElement;
-                            if (p4d33751RoofApartmentCreated <= 20)
+                            roofApartmentObjectsCreated += createdForElement;
+                            if (roofApartmentObjectsCreated <= 20)
                             {
                                 QuanelinLogger.Info($"[P4D-33751][RoofApartmentCreated] id={element.Id}; name={element.Name}; objects={createdForElement}");
                             }
@@ -422,9 +422,9 @@ namespace DalvaLia.Services
                                 placementMode));
                         }
 
-                        if (p4d33751StoreyLogged < 20 && IsSpatialStoreyElement(element))
+                        if (storeyLoggedCount < 20 && IsSpatialStoreyElement(element))
                         {
-                            p4d33751StoreyLogged++;
+                            storeyLoggedCount++;
                             QuanelinVector3Dto createdOrigin = element.HasHierarchyPlacement ? element.HierarchyPlacementOrigin : element.PlacementOrigin;
                             QuanelinLogger.Info(string.Format(
                                 CultureInfo.InvariantCulture,
@@ -476,10 +476,10 @@ namespace DalvaLia.Services
                 foundationPileCapsCreated,
                 expandedPrototypeOccurrences,
                 prototypeChildrenCreated,
-                p4d33751RoofApartmentCreated,
-                p4d33751P4D33643Skipped,
-                p4d33751SkippedElements,
-                p4d33751PrototypeChildrenSkipped,
+                roofApartmentObjectsCreated,
+                typeFilteredElements,
+                spatialFilteredElements,
+                prototypeChildrenSkipped,
                 skippedByDiscipline,
                 skippedCount,
                 totalElementCount));
@@ -580,7 +580,7 @@ namespace DalvaLia.Services
                 return string.Equals(objectModelId, model.ModelId, StringComparison.OrdinalIgnoreCase);
             }
 
-            // Legacy fallback: ModelId was added in P4D-32021. Older objects only have ProjectId/ScenarioId.
+            // Legacy fallback: ModelId was added later. Older objects only have ProjectId/ScenarioId.
             string objectProjectId = rhinoObject.Attributes.GetUserString("quanelin:projectId");
             string objectScenarioId = rhinoObject.Attributes.GetUserString("quanelin:scenarioId");
             // A blank project or scenario ID on the model acts as a wildcard. A model with neither
@@ -1039,12 +1039,12 @@ namespace DalvaLia.Services
                 return "null-element";
             }
 
-            string p4d33751Reason;
-            // The order mirrors the generation loop: P4D-33751 first, then discipline, then
+            string spatialSkipReason;
+            // The order mirrors the generation loop: spatial filter first, then discipline, then
             // per-geometry checks. This way, the preflight reasons match what the loop would do.
-            if (ShouldSkipP4D33751Element(model, element, out p4d33751Reason))
+            if (ShouldSkipSpatialElement(model, element, out spatialSkipReason))
             {
-                return "p4d33751:" + p4d33751Reason;
+                return "p4d33751:" + spatialSkipReason;
             }
 
             if (!MatchesDisciplineFilter(element, options))
@@ -1135,8 +1135,8 @@ namespace DalvaLia.Services
             }
         }
 
-        // P4D-33643: these object families are excluded from Rhino generation.
-        private static bool IsP4D33643FilteredElement(QuanelinElementDto element)
+        // These object families are excluded from Rhino generation.
+        private static bool IsTypeFilteredElement(QuanelinElementDto element)
         {
             if (element == null)
             {
@@ -1156,7 +1156,7 @@ namespace DalvaLia.Services
         /// The rules run in order: cluster boundary box, site context, non-spatial, storey checks,
         /// roof-level pruning, unmapped helper. The first match sets the reason.
         /// </summary>
-        private static bool ShouldSkipP4D33751Element(QuanelinModelDto model, QuanelinElementDto element, out string reason)
+        private static bool ShouldSkipSpatialElement(QuanelinModelDto model, QuanelinElementDto element, out string reason)
         {
             reason = string.Empty;
             if (element == null)
@@ -1166,7 +1166,7 @@ namespace DalvaLia.Services
 
             // Cluster boundary boxes are rejected before the site-context exemption, so even a
             // site-context helper box is skipped.
-            if (IsP4D33751ClusterBoundaryBox(element))
+            if (IsClusterBoundaryBox(element))
             {
                 reason = "cluster boundary/helper volume";
                 return true;
@@ -1192,7 +1192,7 @@ namespace DalvaLia.Services
                     return true;
                 }
 
-                if (IsP4D33751ResidentialStorey(model, element))
+                if (IsResidentialStorey(model, element))
                 {
                     reason = "residential storey overlaps apartment/spatial configuration geometry";
                     return true;
@@ -1200,7 +1200,7 @@ namespace DalvaLia.Services
             }
 
             string roofLevelReason;
-            if (ShouldSkipP4D33751RoofLevelSpatialElement(model, element, out roofLevelReason))
+            if (ShouldSkipRoofLevelSpatialElement(model, element, out roofLevelReason))
             {
                 reason = roofLevelReason;
                 return true;
@@ -1208,7 +1208,7 @@ namespace DalvaLia.Services
 
             // Unmapped spatial elements are skipped unless they are corridors, lifts, or walls
             // with a geometry type.
-            if (!element.MapperConfigMatched && !IsP4D33751UnmappedSpatialException(element))
+            if (!element.MapperConfigMatched && !IsUnmappedSpatialException(element))
             {
                 reason = "unmapped spatial helper/non-creatable element";
                 return true;
@@ -1217,7 +1217,7 @@ namespace DalvaLia.Services
             return false;
         }
 
-        private static bool IsP4D33751UnmappedSpatialException(QuanelinElementDto element)
+        private static bool IsUnmappedSpatialException(QuanelinElementDto element)
         {
             if (element == null)
             {
@@ -1234,7 +1234,7 @@ namespace DalvaLia.Services
                    (type == "wall" && !string.IsNullOrWhiteSpace(geometryType));
         }
 
-        private static bool IsP4D33751ResidentialStorey(QuanelinModelDto model, QuanelinElementDto element)
+        private static bool IsResidentialStorey(QuanelinModelDto model, QuanelinElementDto element)
         {
             if (model == null || element == null || !IsSpatialStoreyElement(element))
             {
@@ -1269,8 +1269,8 @@ namespace DalvaLia.Services
                     return true;
                 }
 
-                string parentText = GetP4D33751ObjectText(parent);
-                if (ContainsP4D33751Token(parentText, "residential", "apartment", "resi"))
+                string parentText = GetObjectText(parent);
+                if (ContainsAnyToken(parentText, "residential", "apartment", "resi"))
                 {
                     return true;
                 }
@@ -1285,7 +1285,7 @@ namespace DalvaLia.Services
         /// This skips roof-level spatial elements that are not exempt, apartment configurations or
         /// protected. Cores are always skipped.
         /// </summary>
-        private static bool ShouldSkipP4D33751RoofLevelSpatialElement(QuanelinModelDto model, QuanelinElementDto element, out string reason)
+        private static bool ShouldSkipRoofLevelSpatialElement(QuanelinModelDto model, QuanelinElementDto element, out string reason)
         {
             reason = string.Empty;
             if (model == null || element == null || !string.Equals(element.Nature, "spatial", StringComparison.OrdinalIgnoreCase))
@@ -1295,17 +1295,17 @@ namespace DalvaLia.Services
 
             string roofAncestor;
             string chainText;
-            if (!TryFindP4D33751RoofLevelAncestor(model, element, out roofAncestor, out chainText))
+            if (!TryFindRoofLevelAncestor(model, element, out roofAncestor, out chainText))
             {
                 return false;
             }
 
-            string objectText = GetP4D33751ObjectText(element);
+            string objectText = GetObjectText(element);
             // Warehouse, industrial, roof-prototype and CSG contexts are exempt from roof-level
             // pruning. The element's own text and its placement storey's text are both searched.
-            if (ContainsP4D33751Token(objectText + " | " + chainText,
-                                      "warehouse", "industrial", "roofprototype", "roof prototype",
-                                      "constructivesolidgeometry", "constructive solid geometry", "csg"))
+            if (ContainsAnyToken(objectText + " | " + chainText,
+                                 "warehouse", "industrial", "roofprototype", "roof prototype",
+                                 "constructivesolidgeometry", "constructive solid geometry", "csg"))
             {
                 return false;
             }
@@ -1323,7 +1323,7 @@ namespace DalvaLia.Services
                 return true;
             }
 
-            if (IsP4D33751ProtectedRoofLevelSpatialElement(element))
+            if (IsProtectedRoofLevelSpatialElement(element))
             {
                 return false;
             }
@@ -1334,7 +1334,7 @@ namespace DalvaLia.Services
             return true;
         }
 
-        private static bool TryFindP4D33751RoofLevelAncestor(QuanelinModelDto model, QuanelinElementDto element, out string roofAncestor, out string chainText)
+        private static bool TryFindRoofLevelAncestor(QuanelinModelDto model, QuanelinElementDto element, out string roofAncestor, out string chainText)
         {
             roofAncestor = string.Empty;
             chainText = string.Empty;
@@ -1350,16 +1350,16 @@ namespace DalvaLia.Services
             }
 
             roofAncestor = (placementStorey.Name ?? placementStorey.Type ?? string.Empty) + " " + placementStorey.Id;
-            chainText = GetP4D33751ObjectText(placementStorey);
+            chainText = GetObjectText(placementStorey);
             return true;
         }
 
-        private static bool IsP4D33751RoofLevelContainer(QuanelinElementDto element)
+        private static bool IsRoofLevelContainer(QuanelinElementDto element)
         {
             return QuanelinSpatialVisibilityRules.IsRoofStorey(element);
         }
 
-        private static bool IsP4D33751ProtectedRoofLevelSpatialElement(QuanelinElementDto element)
+        private static bool IsProtectedRoofLevelSpatialElement(QuanelinElementDto element)
         {
             // A null element counts as protected, so it is never pruned as roof overflow.
             if (element == null)
@@ -1369,33 +1369,33 @@ namespace DalvaLia.Services
 
             string type = element.Type ?? string.Empty;
             string name = element.Name ?? string.Empty;
-            string objectText = GetP4D33751ObjectText(element);
+            string objectText = GetObjectText(element);
 
             if (string.Equals(type, "roof", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
 
-            if (ContainsP4D33751Token(objectText,
-                                      "roofprototype", "roof prototype", "warehouse", "industrial",
-                                      "constructivesolidgeometry", "constructive solid geometry", "csg",
-                                      "site", "plot boundary", "site boundary", "project boundary", "parcel boundary",
-                                      "parking", "driveway", "road", "pathway", "green buffer",
-                                      "stair", "lift", "elevator", "shaft",
-                                      "equipment", "plant", "solar", "pvzone", "pv zone"))
+            if (ContainsAnyToken(objectText,
+                                 "roofprototype", "roof prototype", "warehouse", "industrial",
+                                 "constructivesolidgeometry", "constructive solid geometry", "csg",
+                                 "site", "plot boundary", "site boundary", "project boundary", "parcel boundary",
+                                 "parking", "driveway", "road", "pathway", "green buffer",
+                                 "stair", "lift", "elevator", "shaft",
+                                 "equipment", "plant", "solar", "pvzone", "pv zone"))
             {
                 return true;
             }
 
-            return ContainsP4D33751Token(type, "stair", "lift", "elevator", "shaft") ||
-                   ContainsP4D33751Token(name, "stair", "lift", "elevator", "shaft");
+            return ContainsAnyToken(type, "stair", "lift", "elevator", "shaft") ||
+                   ContainsAnyToken(name, "stair", "lift", "elevator", "shaft");
         }
 
         /// <summary>
         /// This prunes spatial children of roof-level residential occurrences. Boundary boxes are
         /// pruned under any occurrence.
         /// </summary>
-        private static bool ShouldSkipP4D33751PrototypeChild(QuanelinModelDto model, QuanelinElementDto occurrenceRoot, QuanelinElementDto prototypeSource, out string reason)
+        private static bool ShouldSkipPrototypeChild(QuanelinModelDto model, QuanelinElementDto occurrenceRoot, QuanelinElementDto prototypeSource, out string reason)
         {
             reason = string.Empty;
             if (model == null || occurrenceRoot == null || prototypeSource == null)
@@ -1403,29 +1403,29 @@ namespace DalvaLia.Services
                 return false;
             }
 
-            if (IsP4D33751ClusterBoundaryBox(prototypeSource))
+            if (IsClusterBoundaryBox(prototypeSource))
             {
                 reason = "roof prototype child is cluster boundary/helper volume";
                 return true;
             }
 
-            if (!IsP4D33751RoofLevelContainer(occurrenceRoot))
+            if (!IsRoofLevelContainer(occurrenceRoot))
             {
                 return false;
             }
 
-            // The prototype may be null here. GetP4D33751ObjectText returns empty for null, so
+            // The prototype may be null here. GetObjectText returns empty for null, so
             // only the occurrence text is then searched.
             QuanelinElementDto prototype = model.GetElementById(occurrenceRoot.OccurrencePrototypeObjectRefId);
-            string text = GetP4D33751ObjectText(occurrenceRoot) + " | " + GetP4D33751ObjectText(prototype);
-            if (ContainsP4D33751Token(text, "warehouse", "industrial", "roofprototype", "roof prototype", "constructivesolidgeometry", "constructive solid geometry", "csg"))
+            string text = GetObjectText(occurrenceRoot) + " | " + GetObjectText(prototype);
+            if (ContainsAnyToken(text, "warehouse", "industrial", "roofprototype", "roof prototype", "constructivesolidgeometry", "constructive solid geometry", "csg"))
             {
                 return false;
             }
 
             // Children are pruned only under roof occurrences whose text suggests a residential or
             // roof floor plate context.
-            if (!ContainsP4D33751Token(text, "roof floor plate", "residential", "betaresidential", "apartment", "storey roof"))
+            if (!ContainsAnyToken(text, "roof floor plate", "residential", "betaresidential", "apartment", "storey roof"))
             {
                 return false;
             }
@@ -1446,7 +1446,7 @@ namespace DalvaLia.Services
                 return true;
             }
 
-            if (IsP4D33751RoofFloorPlateRoot(prototypeSource) || IsP4D33751ProtectedRoofLevelSpatialElement(prototypeSource))
+            if (IsRoofFloorPlateRoot(prototypeSource) || IsProtectedRoofLevelSpatialElement(prototypeSource))
             {
                 return false;
             }
@@ -1455,7 +1455,7 @@ namespace DalvaLia.Services
             return true;
         }
 
-        private static bool IsP4D33751ClusterBoundaryBox(QuanelinElementDto element)
+        private static bool IsClusterBoundaryBox(QuanelinElementDto element)
         {
             if (element == null)
             {
@@ -1464,7 +1464,7 @@ namespace DalvaLia.Services
 
             string type = element.Type ?? string.Empty;
             string name = element.Name ?? string.Empty;
-            string objectText = GetP4D33751ObjectText(element);
+            string objectText = GetObjectText(element);
             bool clusterLike = type.IndexOf("cluster", StringComparison.OrdinalIgnoreCase) >= 0
                 || name.IndexOf("cluster", StringComparison.OrdinalIgnoreCase) >= 0
                 || objectText.IndexOf("cluster", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -1477,19 +1477,19 @@ namespace DalvaLia.Services
             return clusterLike && boundaryLike;
         }
 
-        private static bool IsP4D33751RoofFloorPlateRoot(QuanelinElementDto element)
+        private static bool IsRoofFloorPlateRoot(QuanelinElementDto element)
         {
             if (element == null)
             {
                 return false;
             }
 
-            string objectText = GetP4D33751ObjectText(element);
+            string objectText = GetObjectText(element);
             return string.Equals(element.Type, "storey", StringComparison.OrdinalIgnoreCase)
                 && objectText.IndexOf("roof floor plate", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static string GetP4D33751ObjectText(QuanelinElementDto element)
+        private static string GetObjectText(QuanelinElementDto element)
         {
             if (element == null)
             {
@@ -1524,7 +1524,7 @@ namespace DalvaLia.Services
             return string.Join(" ", parts.Where(v => !string.IsNullOrWhiteSpace(v)));
         }
 
-        private static bool ContainsP4D33751Token(string text, params string[] tokens)
+        private static bool ContainsAnyToken(string text, params string[] tokens)
         {
             if (string.IsNullOrWhiteSpace(text) || tokens == null)
             {
@@ -1565,7 +1565,7 @@ namespace DalvaLia.Services
             {
                 return false;
             }
-            if (IsP4D33643FilteredElement(element))
+            if (IsTypeFilteredElement(element))
             {
                 return false;
             }
@@ -1621,7 +1621,7 @@ namespace DalvaLia.Services
                 }
             }
 
-            // P4D-33385: a matched Revit mapper config takes precedence over primary geometry resolution.
+            // A matched Revit mapper config takes precedence over primary geometry resolution.
             if (CanCreateFromMapperConfig(element)) return true;
 
             // Always prefer actual 3D mesh / solids when available
@@ -1798,7 +1798,7 @@ namespace DalvaLia.Services
                 }
             }
 
-            if (IsP4D33751StructuralSlab(element)
+            if (IsStructuralSlab(element)
                 && QuanelinStructuralClassifier.IsStructuralCandidate(element)
                 && string.Equals(element.GeometryType, "extrusion2d", StringComparison.OrdinalIgnoreCase))
             {
@@ -1869,7 +1869,7 @@ namespace DalvaLia.Services
                 }
             }
 
-            if (IsP4D33751StructuralSlab(element)
+            if (IsStructuralSlab(element)
                 && QuanelinStructuralClassifier.IsStructuralCandidate(element)
                 && string.Equals(element.GeometryType, "extrusion2d", StringComparison.OrdinalIgnoreCase))
             {
@@ -2297,7 +2297,7 @@ namespace DalvaLia.Services
 
             foreach (QuanelinVector3Dto source in element.ProfileOuterLoop)
             {
-                points.Add(TransformP4D33751Point(element, source, overrideTransform));
+                points.Add(TransformSourcePoint(element, source, overrideTransform));
             }
 
             points = RemoveDuplicateNeighbourPoints(points, tol);
@@ -2330,7 +2330,7 @@ namespace DalvaLia.Services
             // The extrusion vector goes through the same transform as the points. With an
             // override, the transform's translation is ignored because vectors are directions.
             // Otherwise the vector is mapped through the hierarchy or placement axes.
-            Vector3d vector = TransformP4D33751Vector(
+            Vector3d vector = TransformSourceVector(
                 element,
                 new QuanelinVector3Dto { X = 0.0, Y = 0.0, Z = sourceHeight },
                 overrideTransform);
@@ -2342,7 +2342,7 @@ namespace DalvaLia.Services
             return CreateSimplePrismBrep(points, vector);
         }
 
-        private static bool IsP4D33751StructuralSlab(QuanelinElementDto element)
+        private static bool IsStructuralSlab(QuanelinElementDto element)
         {
             if (element == null)
             {
@@ -2385,8 +2385,8 @@ namespace DalvaLia.Services
                 // way the slab's world Z range reflects the placement frame's orientation.
                 var local = new QuanelinVector3Dto { X = sourcePoint.X, Y = sourcePoint.Y, Z = 0.0 };
                 var topLocal = new QuanelinVector3Dto { X = sourcePoint.X, Y = sourcePoint.Y, Z = sourceThickness };
-                Point3d world = TransformP4D33751Point(element, local, overrideTransform);
-                Point3d topWorld = TransformP4D33751Point(element, topLocal, overrideTransform);
+                Point3d world = TransformSourcePoint(element, local, overrideTransform);
+                Point3d topWorld = TransformSourcePoint(element, topLocal, overrideTransform);
                 top.Add(world);
                 zValues.Add(world.Z);
                 zValues.Add(topWorld.Z);
@@ -2425,7 +2425,7 @@ namespace DalvaLia.Services
             return CreateSimplePrismBrep(baseLoop, Vector3d.ZAxis * height);
         }
 
-        private static Point3d TransformP4D33751Point(QuanelinElementDto element, QuanelinVector3Dto point, Transform? overrideTransform)
+        private static Point3d TransformSourcePoint(QuanelinElementDto element, QuanelinVector3Dto point, Transform? overrideTransform)
         {
             if (overrideTransform.HasValue)
             {
@@ -2437,7 +2437,7 @@ namespace DalvaLia.Services
             return TransformLocalPoint(element, point);
         }
 
-        private static Vector3d TransformP4D33751Vector(QuanelinElementDto element, QuanelinVector3Dto vector, Transform? overrideTransform)
+        private static Vector3d TransformSourceVector(QuanelinElementDto element, QuanelinVector3Dto vector, Transform? overrideTransform)
         {
             var raw = new Vector3d(vector.X, vector.Y, vector.Z);
             if (overrideTransform.HasValue)
@@ -2541,7 +2541,7 @@ namespace DalvaLia.Services
             double depth = Math.Abs(element.ExtrusionDepth);
             if (depth <= 0.001)
             {
-                // P4D-33751: a spatial element with a valid profile but zero extrusion depth is
+                // A spatial element with a valid profile but zero extrusion depth is
                 // drawn as a thin plan-level footprint when it is a useful plan element.
                 if (!IsUsefulZeroDepthPlanElement(element))
                 {
@@ -2584,7 +2584,7 @@ namespace DalvaLia.Services
                 return Point3d.Unset;
             }
 
-            // P4D-33751: composed spatial types use their own placement frame; other spatial
+            // Composed spatial types use their own placement frame; other spatial
             // containers use the strict hierarchy frame, then the plain placement, then Position.
             if (UseComposedSpatialPlacement(element) && element.HasPlacement)
             {
@@ -2629,7 +2629,7 @@ namespace DalvaLia.Services
                 return false;
             }
 
-            // P4D-33751: buildings, apartment configurations and proxies keep their composed
+            // Buildings, apartment configurations and proxies keep their composed
             // placement frame; all other spatial containers use the strict hierarchy frame.
             return string.Equals(element.Type, "building", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(element.Type, "apartmentConfiguration", StringComparison.OrdinalIgnoreCase)
@@ -2762,7 +2762,7 @@ namespace DalvaLia.Services
 
         private static Point3d TransformLocalPoint(QuanelinElementDto element, QuanelinVector3Dto p)
         {
-            // P4D-33389: prefer the explicit generation frame over the coarse Position offset.
+            // Prefer the explicit generation frame over the coarse Position offset.
             // Structural candidates use the strict hierarchy frame, others the element placement.
             if (UseStrictStructuralGeometryPlacement(element))
             {
@@ -3029,7 +3029,7 @@ namespace DalvaLia.Services
                 return false;
             }
 
-            // P4D-33448 / P4D-33449: the mapper config's type resolution and source Revit
+            // The mapper config's type resolution and source Revit
             // category decide which mapped foundations can be generated.
             if (IsMappedPile(element))
             {
