@@ -65,10 +65,9 @@ namespace DalvaLia.Services
             {
                 sourceKind = string.Empty;
             }
-            string currentSourceKind = sourceKind;
             // The StartsWith check is already covered by the IndexOf check. In effect, any source
             // kind containing "building" gets the full properties.
-            return (currentSourceKind.StartsWith("building-", StringComparison.OrdinalIgnoreCase) || currentSourceKind.IndexOf("building", StringComparison.OrdinalIgnoreCase) >= 0);
+            return sourceKind.StartsWith("building-", StringComparison.OrdinalIgnoreCase) || sourceKind.IndexOf("building", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         public static bool IsGeneratedQuanelinObject(Rhino.DocObjects.RhinoObject rhinoObject)

@@ -175,14 +175,14 @@ namespace DalvaLia.Services
 
             // Used only when the walk ends without a storey; the Revit parent storey wins over
             // StoreyId when it is a storey, and the result must still pass IsStorey.
-            QuanelinElementDto revitParent = model.GetElementById(
+            QuanelinElementDto fallbackStorey = model.GetElementById(
                 element.RevitParentStoreyId);
-            if (!IsStorey(revitParent))
+            if (!IsStorey(fallbackStorey))
             {
-                revitParent = model.GetElementById(element.StoreyId);
+                fallbackStorey = model.GetElementById(element.StoreyId);
             }
 
-            return IsStorey(revitParent) ? revitParent : null;
+            return IsStorey(fallbackStorey) ? fallbackStorey : null;
         }
 
         private static string Normalize(string value)

@@ -2023,49 +2023,49 @@ namespace DalvaLia.Services
                 ? DalvaLia.Services.Geometry.RhinoGeometryTransform.ForHierarchy(element)
                 : DalvaLia.Services.Geometry.RhinoGeometryTransform.ForElement(element);
 
-            var base0 = new List<Point3d>();
-            var base1 = new List<Point3d>();
+            var baseLoop = new List<Point3d>();
+            var topLoop = new List<Point3d>();
             foreach (QuanelinVector3Dto point in element.ProfileOuterLoop)
             {
-                var source0 = new Point3d(point.X, point.Y, 0.0);
-                var source1 = new Point3d(point.X, point.Y, wallHeight);
-                source0.Transform(world);
-                source1.Transform(world);
-                base0.Add(source0);
-                base1.Add(source1);
+                var basePoint = new Point3d(point.X, point.Y, 0.0);
+                var topPoint = new Point3d(point.X, point.Y, wallHeight);
+                basePoint.Transform(world);
+                topPoint.Transform(world);
+                baseLoop.Add(basePoint);
+                topLoop.Add(topPoint);
             }
 
             // When there is no active document, a tolerance of 0.001 is used.
             double tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
-            base0 = RemoveDuplicateNeighbourPoints(base0, tol);
-            base1 = RemoveDuplicateNeighbourPoints(base1, tol);
+            baseLoop = RemoveDuplicateNeighbourPoints(baseLoop, tol);
+            topLoop = RemoveDuplicateNeighbourPoints(topLoop, tol);
 
             // Both loops are filtered on their own. If the filtering removes different points,
             // base and top no longer pair index by index, so the wall is abandoned.
-            if (base0.Count < 3 || base1.Count != base0.Count)
+            if (baseLoop.Count < 3 || topLoop.Count != baseLoop.Count)
             {
                 return null;
             }
 
             // Only loops with more than three points drop a repeated closing point. A triangle
             // keeps all three points, so it can never fall below three here.
-            if (base0.Count > 3)
+            if (baseLoop.Count > 3)
             {
-                if (base0[0].EpsilonEquals(base0[base0.Count - 1], tol))
+                if (baseLoop[0].EpsilonEquals(baseLoop[baseLoop.Count - 1], tol))
                 {
-                    base0.RemoveAt(base0.Count - 1);
-                    base1.RemoveAt(base1.Count - 1);
+                    baseLoop.RemoveAt(baseLoop.Count - 1);
+                    topLoop.RemoveAt(topLoop.Count - 1);
                 }
             }
 
-            if (base0.Count < 3 || base1.Count != base0.Count)
+            if (baseLoop.Count < 3 || topLoop.Count != baseLoop.Count)
             {
                 return null;
             }
 
             // The world-space vector from the first base point to its lifted twin is the
             // transformed extrusion. Its length is the wall height after the placement transform.
-            Vector3d deltaToPlanSpace = base1[0] - base0[0];
+            Vector3d deltaToPlanSpace = topLoop[0] - baseLoop[0];
             double worldHeight = deltaToPlanSpace.Length;
             if (worldHeight <= tol)
             {
@@ -2080,8 +2080,8 @@ namespace DalvaLia.Services
             double zTolerance = Math.Max(tol, 0.001);
             double medialOffset = Math.Max(tol, 0.001);
 
-            double profileMinZ = base0.Min(point => point.Z);
-            double profileMaxZ = base0.Max(point => point.Z);
+            double profileMinZ = baseLoop.Min(point => point.Z);
+            double profileMaxZ = baseLoop.Max(point => point.Z);
             double profileHeight = profileMaxZ - profileMinZ;
             double verticalComponent = Math.Abs(deltaToPlanSpace.Z) / worldHeight;
 
@@ -2092,33 +2092,33 @@ namespace DalvaLia.Services
                 double sketchHeight = profileHeight;
                 double sketchWorldLength = worldHeight;
 
-                List<Point3d> profileTopPoints = base0
+                List<Point3d> profileBottomPoints = baseLoop
                     .Where(point => Math.Abs(point.Z - profileMinZ) <= zTolerance)
                     .ToList();
 
-                if (profileTopPoints.Count < 2)
+                if (profileBottomPoints.Count < 2)
                 {
                     // If fewer than two points lie at the lowest Z, up to four of the lowest
                     // points are used instead, so a base edge can still be found.
-                    profileTopPoints = base0.OrderBy(point => point.Z).Take(Math.Min(4, base0.Count)).ToList();
+                    profileBottomPoints = baseLoop.OrderBy(point => point.Z).Take(Math.Min(4, baseLoop.Count)).ToList();
                 }
 
                 Point3d sketchPlanStart = default(Point3d);
                 Point3d sketchPlanEnd = default(Point3d);
                 double sketchPlanDistance = 0.0;
                 bool hasSketchPlan = false;
-                for (int i = 0; i < profileTopPoints.Count; i++)
+                for (int i = 0; i < profileBottomPoints.Count; i++)
                 {
-                    for (int j = i + 1; j < profileTopPoints.Count; j++)
+                    for (int j = i + 1; j < profileBottomPoints.Count; j++)
                     {
-                        double dx = profileTopPoints[j].X - profileTopPoints[i].X;
-                        double dy = profileTopPoints[j].Y - profileTopPoints[i].Y;
+                        double dx = profileBottomPoints[j].X - profileBottomPoints[i].X;
+                        double dy = profileBottomPoints[j].Y - profileBottomPoints[i].Y;
                         double distance = (dx * dx) + (dy * dy);
                         if (distance > sketchPlanDistance)
                         {
                             sketchPlanDistance = distance;
-                            sketchPlanStart = profileTopPoints[i];
-                            sketchPlanEnd = profileTopPoints[j];
+                            sketchPlanStart = profileBottomPoints[i];
+                            sketchPlanEnd = profileBottomPoints[j];
                             hasSketchPlan = true;
                         }
                     }
@@ -2177,10 +2177,10 @@ namespace DalvaLia.Services
             double bestPlanDistance = 0.0;
             bool hasBestPlan = false;
 
-            for (int i = 0; i < base0.Count; i++)
+            for (int i = 0; i < baseLoop.Count; i++)
             {
-                Point3d start = base0[i];
-                Point3d end = base0[(i + 1) % base0.Count];
+                Point3d start = baseLoop[i];
+                Point3d end = baseLoop[(i + 1) % baseLoop.Count];
                 double dx = end.X - start.X;
                 double dy = end.Y - start.Y;
                 double distance = (dx * dx) + (dy * dy);
@@ -2214,8 +2214,8 @@ namespace DalvaLia.Services
             // Every footprint point is projected onto the longest edge's run direction and its
             // perpendicular. The min and max of these give the wall's length and thickness in that
             // rotated frame.
-            List<double> alongSourceCoordinates = base0.Select(p => (p.X * runDirection.X) + (p.Y * runDirection.Y)).ToList();
-            List<double> acrossSourceCoordinates = base0.Select(p => (p.X * normalDirection.X) + (p.Y * normalDirection.Y)).ToList();
+            List<double> alongSourceCoordinates = baseLoop.Select(p => (p.X * runDirection.X) + (p.Y * runDirection.Y)).ToList();
+            List<double> acrossSourceCoordinates = baseLoop.Select(p => (p.X * normalDirection.X) + (p.Y * normalDirection.Y)).ToList();
             double minSourceAlong = alongSourceCoordinates.Min();
             double maxSourceAlong = alongSourceCoordinates.Max();
             double minSourceAcross = acrossSourceCoordinates.Min();
@@ -2230,7 +2230,7 @@ namespace DalvaLia.Services
 
             // The height spans the base and top loops together, so a tilted extrusion still yields
             // its full vertical extent.
-            List<double> zValues = base0.Select(p => p.Z).Concat(base1.Select(p => p.Z)).ToList();
+            List<double> zValues = baseLoop.Select(p => p.Z).Concat(topLoop.Select(p => p.Z)).ToList();
             double sourceMinZ = zValues.Min();
             double sourceHeight = zValues.Max() - sourceMinZ;
             if (sourceHeight <= zTolerance)

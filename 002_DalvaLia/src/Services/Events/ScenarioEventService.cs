@@ -32,13 +32,6 @@ namespace DalvaLia.Services.Events
             IDictionary<string, object> additionalProperties = null)
         {
             // Geometry generation is the priority. Event capture must never block or fail the import.
-            string projectIdSnapshot = projectId;
-            string projectNameSnapshot = projectName;
-            string scenarioIdSnapshot = scenarioId;
-            string scenarioNameSnapshot = scenarioName;
-            string modelIdSnapshot = modelId;
-            string importModeSnapshot = importMode;
-            string modelTypeSnapshot = modelType;
             // The caller's dictionary is copied before the hand-off, so later changes to it by the
             // caller do not reach the background task's copy.
             Dictionary<string, object> additionalPropertiesSnapshot = additionalProperties == null
@@ -48,13 +41,13 @@ namespace DalvaLia.Services.Events
             // Fire-and-forget: the task is not awaited, and every exception inside it is caught
             // and logged, so none reaches the caller.
             Task.Run(() => TrackScenarioLoadedInternal(
-                projectIdSnapshot,
-                projectNameSnapshot,
-                scenarioIdSnapshot,
-                scenarioNameSnapshot,
-                modelIdSnapshot,
-                importModeSnapshot,
-                modelTypeSnapshot,
+                projectId,
+                projectName,
+                scenarioId,
+                scenarioName,
+                modelId,
+                importMode,
+                modelType,
                 additionalPropertiesSnapshot));
         }
 
@@ -253,46 +246,46 @@ namespace DalvaLia.Services.Events
         private static string BuildScenarioEventsUrl(string baseUrl)
         {
             // Trailing slashes are removed first so appending the path never yields "//".
-            string base0 = (baseUrl ?? string.Empty).Trim().TrimEnd('/');
+            string trimmedBaseUrl = (baseUrl ?? string.Empty).Trim().TrimEnd('/');
 
-            if (string.IsNullOrWhiteSpace(base0))
+            if (string.IsNullOrWhiteSpace(trimmedBaseUrl))
             {
                 return "https://app-dev.platform.example/api/env/scenario/events";
             }
 
-            if (base0.EndsWith("/api/env/scenario/events", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.EndsWith("/api/env/scenario/events", StringComparison.OrdinalIgnoreCase))
             {
-                return base0;
+                return trimmedBaseUrl;
             }
 
-            if (base0.EndsWith("/api/env/scenario", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.EndsWith("/api/env/scenario", StringComparison.OrdinalIgnoreCase))
             {
-                return base0 + "/events";
+                return trimmedBaseUrl + "/events";
             }
 
-            if (base0.Equals("https://tenant.app-dev.platform.example", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.Equals("https://tenant.app-dev.platform.example", StringComparison.OrdinalIgnoreCase))
             {
                 return "https://app-dev.platform.example/api/env/scenario/events";
             }
 
-            if (base0.Equals("https://tenant.app-qa.platform.example", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.Equals("https://tenant.app-qa.platform.example", StringComparison.OrdinalIgnoreCase))
             {
                 return "https://app-qa.platform.example/api/env/scenario/events";
             }
 
-            if (base0.Equals("https://tenant.app.platform.example", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.Equals("https://tenant.app.platform.example", StringComparison.OrdinalIgnoreCase))
             {
                 return "https://app.platform.example/api/env/scenario/events";
             }
 
-            if (base0.Equals("https://app-dev.platform.example", StringComparison.OrdinalIgnoreCase) ||
-                base0.Equals("https://app-qa.platform.example", StringComparison.OrdinalIgnoreCase) ||
-                base0.Equals("https://app.platform.example", StringComparison.OrdinalIgnoreCase))
+            if (trimmedBaseUrl.Equals("https://app-dev.platform.example", StringComparison.OrdinalIgnoreCase) ||
+                trimmedBaseUrl.Equals("https://app-qa.platform.example", StringComparison.OrdinalIgnoreCase) ||
+                trimmedBaseUrl.Equals("https://app.platform.example", StringComparison.OrdinalIgnoreCase))
             {
-                return base0 + "/api/env/scenario/events";
+                return trimmedBaseUrl + "/api/env/scenario/events";
             }
 
-            return base0 + "/api/env/scenario/events";
+            return trimmedBaseUrl + "/api/env/scenario/events";
         }
 
         /// <summary>

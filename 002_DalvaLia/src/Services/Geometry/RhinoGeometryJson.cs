@@ -275,14 +275,14 @@ namespace DalvaLia.Services.Geometry
                     {
                         QuanelinVector3Dto center = ReadVector(v["centerPoint"]);
                         double r = ReadDouble(v, "radius");
-                        double a0 = ReadDouble(v, "startAngle");
-                        double a1 = ReadDouble(v, "endAngle");
+                        double startAngle = ReadDouble(v, "startAngle");
+                        double endAngle = ReadDouble(v, "endAngle");
                         if (r > 0)
                         {
                             // Angles are in degrees. A zero sweep is read as a full circle, and
                             // any sweep of about 360° or more is clamped to exactly one turn
                             // starting at 0°.
-                            double sweep = a1 - a0;
+                            double sweep = endAngle - startAngle;
                             if (Math.Abs(sweep) < 1e-6)
                             {
                                 sweep = 360.0;
@@ -290,7 +290,7 @@ namespace DalvaLia.Services.Geometry
 
                             if (Math.Abs(sweep) >= 359.999)
                             {
-                                a0 = 0.0;
+                                startAngle = 0.0;
                                 sweep = 360.0;
                             }
 
@@ -299,7 +299,7 @@ namespace DalvaLia.Services.Geometry
                             int steps = Math.Max(8, (int)Math.Ceiling(Math.Abs(sweep) / 15.0));
                             for (int i = 0; i <= steps; i++)
                             {
-                                double t = (a0 + sweep * i / steps) * Math.PI / 180.0;
+                                double t = (startAngle + sweep * i / steps) * Math.PI / 180.0;
                                 // AppendUnique removes the duplicate point where consecutive
                                 // segments meet.
                                 AppendUnique(points, new QuanelinVector3Dto

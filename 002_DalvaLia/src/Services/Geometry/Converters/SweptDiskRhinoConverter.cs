@@ -27,8 +27,8 @@ namespace DalvaLia.Services.Geometry.Converters
             var radius = RhinoGeometryJson.ReadDouble(geometry, "value.radius");
             if (radius <= 1e-9) return breps;
 
-            var lines = RhinoGeometryJson.ReadDirectrixPoints(geometry);
-            if (lines.Count < 2)
+            var directrixPoints = RhinoGeometryJson.ReadDirectrixPoints(geometry);
+            if (directrixPoints.Count < 2)
             {
                 // Falls back to a start and end pair, under either key name, when there is no
                 // directrix polyline.
@@ -37,16 +37,16 @@ namespace DalvaLia.Services.Geometry.Converters
                 var end = value == null ? null : (value["endPoint"] ?? value["end"]);
                 if (start != null && end != null)
                 {
-                    lines.Add(RhinoGeometryJson.ReadVector(start, 0, 0, 0));
-                    lines.Add(RhinoGeometryJson.ReadVector(end, 0, 0, 0));
+                    directrixPoints.Add(RhinoGeometryJson.ReadVector(start, 0, 0, 0));
+                    directrixPoints.Add(RhinoGeometryJson.ReadVector(end, 0, 0, 0));
                 }
             }
-            if (lines.Count < 2) return breps;
+            if (directrixPoints.Count < 2) return breps;
 
-            for (var i = 0; i < lines.Count - 1; i++)
+            for (var i = 0; i < directrixPoints.Count - 1; i++)
             {
-                var start = context.TransformPoint(lines[i]);
-                var end = context.TransformPoint(lines[i + 1]);
+                var start = context.TransformPoint(directrixPoints[i]);
+                var end = context.TransformPoint(directrixPoints[i + 1]);
                 var direction = end - start;
                 var length = direction.Length;
                 // Segments of zero length are skipped; they give no direction.
