@@ -861,20 +861,18 @@ namespace DalvaLia.Services
                     AddMetadata(element, "quanelin:prototypeExclusionReason", reason);
                     AddMetadata(element, "quanelin:prototypeDefinitionRootId", ownerId);
                     matched++;
-                    continue;
                 }
-
             }
             var apartmentConfigurations = model.Elements.Where(e => e != null && string.Equals(e.Type, "apartmentConfiguration", StringComparison.OrdinalIgnoreCase)).ToList();
-            int appConfigExcluded = apartmentConfigurations.Count(e => e.IsPrototypeExcluded);
-            int appConfigMapperMatched = apartmentConfigurations.Count(e => e.MapperConfigMatched);
+            int apartmentConfigurationsExcluded = apartmentConfigurations.Count(e => e.IsPrototypeExcluded);
+            int apartmentConfigurationsMapperMatched = apartmentConfigurations.Count(e => e.MapperConfigMatched);
             QuanelinLogger.Info("P4D-33751 Revit-parity prototype exclusion: matchedElements=" + matched.ToString() +
                 "; totalElements=" + model.Elements.Count.ToString() +
                 "; apartmentConfigurations=" + apartmentConfigurations.Count.ToString() +
-                "; apartmentConfigurationsExcluded=" + appConfigExcluded.ToString() +
-                "; apartmentConfigurationsMapperMatched=" + appConfigMapperMatched.ToString() +
+                "; apartmentConfigurationsExcluded=" + apartmentConfigurationsExcluded.ToString() +
+                "; apartmentConfigurationsMapperMatched=" + apartmentConfigurationsMapperMatched.ToString() +
                 "; traversal=isDecomposedBy-only; stopAtStorey=true.");
-            if (appConfigExcluded > 0)
+            if (apartmentConfigurationsExcluded > 0)
             {
                 foreach (var excludedConfiguration in apartmentConfigurations.Where(e => e.IsPrototypeExcluded).Take(10))
                 {
@@ -1021,13 +1019,13 @@ namespace DalvaLia.Services
                 return null;
 
             // Prefer hierarchy links that carry a placement, then fall back to hierarchy links without one.
-            var buildingContains = candidates.FirstOrDefault(r => string.Equals(r.Type, "isDecomposedBy", StringComparison.OrdinalIgnoreCase) && r.Placement != null);
-            if (buildingContains != null)
-                return buildingContains;
+            var placedDecomposedBy = candidates.FirstOrDefault(r => string.Equals(r.Type, "isDecomposedBy", StringComparison.OrdinalIgnoreCase) && r.Placement != null);
+            if (placedDecomposedBy != null)
+                return placedDecomposedBy;
 
-            var contains = candidates.FirstOrDefault(r => string.Equals(r.Type, "contains", StringComparison.OrdinalIgnoreCase) && r.Placement != null);
-            if (contains != null)
-                return contains;
+            var placedContains = candidates.FirstOrDefault(r => string.Equals(r.Type, "contains", StringComparison.OrdinalIgnoreCase) && r.Placement != null);
+            if (placedContains != null)
+                return placedContains;
 
             var decomposedBy = candidates.FirstOrDefault(r => string.Equals(r.Type, "isDecomposedBy", StringComparison.OrdinalIgnoreCase));
             if (decomposedBy != null)

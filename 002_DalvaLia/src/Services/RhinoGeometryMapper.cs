@@ -816,7 +816,7 @@ namespace DalvaLia.Services
                 double originOffset = strictOrigin.DistanceTo(composedOrigin);
                 double zOffset = Math.Abs(strictOrigin.Z - composedOrigin.Z);
                 double axisAngle = 0.0;
-                Vector3d strictXAxis = GetRevitFamilyXAxis(element);
+                Vector3d strictXAxis = GetHierarchyXAxis(element);
                 Vector3d composedXAxis = GetElementXAxis(element);
                 if (strictXAxis.Unitize() && composedXAxis.Unitize())
                 {
@@ -2473,13 +2473,12 @@ namespace DalvaLia.Services
             var points = BuildWorldProfilePoints(element, element.ProfileOuterLoop).ToList();
             if (points.Count < 3) return null;
 
-            var p = points.ToList();
             // The loop is closed by appending the first point, so that Polyline.IsClosed can pass.
-            if (!p.First().EpsilonEquals(p.Last(), RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001))
+            if (!points.First().EpsilonEquals(points.Last(), RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001))
             {
-                p.Add(p.First());
+                points.Add(points.First());
             }
-            var polyline = new Polyline(p);
+            var polyline = new Polyline(points);
             if (!polyline.IsValid || !polyline.IsClosed)
             {
                 return null;
@@ -2491,10 +2490,10 @@ namespace DalvaLia.Services
             if (depth <= 0.001)
             {
                 // planar profile slab
-                return CreatePlanarProfileBrep(p);
+                return CreatePlanarProfileBrep(points);
             }
 
-            return CreateSimplePrismBrep(p, element, depth);
+            return CreateSimplePrismBrep(points, element, depth);
         }
 
         private static bool IsSpatialVolumeElement(QuanelinElementDto element)
@@ -2736,13 +2735,13 @@ namespace DalvaLia.Services
         {
             if (inputPoints == null || inputPoints.Count < 3) return null;
 
-            var p = inputPoints.ToList();
-            if (!p.First().EpsilonEquals(p.Last(), RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001))
+            var loop = inputPoints.ToList();
+            if (!loop.First().EpsilonEquals(loop.Last(), RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001))
             {
-                p.Add(p.First());
+                loop.Add(loop.First());
             }
 
-            var polyline = new Polyline(p);
+            var polyline = new Polyline(loop);
             var curve = new PolylineCurve(polyline);
             if (!curve.IsValid) return null;
 
@@ -3135,7 +3134,7 @@ namespace DalvaLia.Services
             // frame has.
             var pileAxis = Vector3d.ZAxis;
             Point3d pileLowerEnd = revitFamilyTop - (pileAxis * length);
-            Vector3d xAxis = overrideTransform.HasValue ? TransformVector(Vector3d.XAxis, overrideTransform.Value) : GetRevitFamilyXAxis(element);
+            Vector3d xAxis = overrideTransform.HasValue ? TransformVector(Vector3d.XAxis, overrideTransform.Value) : GetHierarchyXAxis(element);
             // The frame's X axis only sets the rotation about Z. If it is missing or nearly
             // vertical (|dot| > 0.999), world X is used.
             if (!xAxis.Unitize() || Math.Abs(Vector3d.Multiply(xAxis, pileAxis)) > 0.999)
@@ -3309,7 +3308,7 @@ namespace DalvaLia.Services
             }
 
             Point3d origin = overrideTransform.HasValue ? TransformPoint(Point3d.Origin, overrideTransform.Value) : GetRevitFamilyOrigin(element);
-            Vector3d xAxis = overrideTransform.HasValue ? TransformVector(Vector3d.XAxis, overrideTransform.Value) : GetRevitFamilyXAxis(element);
+            Vector3d xAxis = overrideTransform.HasValue ? TransformVector(Vector3d.XAxis, overrideTransform.Value) : GetHierarchyXAxis(element);
             // The Y axis read here is always replaced below by Z × X, so only the X axis affects
             // the cap orientation.
             Vector3d yAxis = overrideTransform.HasValue ? TransformVector(Vector3d.YAxis, overrideTransform.Value) : GetGenerationYAxis(element);
@@ -3421,7 +3420,7 @@ namespace DalvaLia.Services
             // Orient the plane with the element's X axis when it is not parallel to the Z axis.
             if (!zAxis.Unitize()) zAxis = Vector3d.ZAxis;
 
-            Vector3d xHint = useHierarchyAxes ? GetRevitFamilyXAxis(element) : GetGenerationXAxis(element);
+            Vector3d xHint = useHierarchyAxes ? GetHierarchyXAxis(element) : GetGenerationXAxis(element);
             // An X hint within about 11.5° of the Z axis (|dot| > 0.98) is replaced with world Y ×
             // Z. If that also degenerates, world X × Z is used.
             if (!xHint.Unitize() || Math.Abs(Vector3d.Multiply(xHint, zAxis)) > 0.98)
@@ -3458,17 +3457,16 @@ namespace DalvaLia.Services
         }
 
         /// <summary>
-        /// Despite the name, this returns the hierarchy X axis. It falls back to the placement X
-        /// axis, then world X.
+        /// This returns the hierarchy X axis. It falls back to the placement X axis, then world X.
         /// </summary>
-        private static Vector3d GetRevitFamilyXAxis(QuanelinElementDto element)
+        private static Vector3d GetHierarchyXAxis(QuanelinElementDto element)
         {
             return element != null && element.HasHierarchyPlacement
                 ? new Vector3d(element.HierarchyPlacementXAxis.X, element.HierarchyPlacementXAxis.Y, element.HierarchyPlacementXAxis.Z)
                 : GetElementXAxis(element);
         }
 
-        private static Vector3d GetRevitFamilyZAxis(QuanelinElementDto element)
+        private static Vector3d GetHierarchyZAxis(QuanelinElementDto element)
         {
             return element != null && element.HasHierarchyPlacement
                 ? new Vector3d(element.HierarchyPlacementZAxis.X, element.HierarchyPlacementZAxis.Y, element.HierarchyPlacementZAxis.Z)
@@ -3493,7 +3491,7 @@ namespace DalvaLia.Services
 
         private static Vector3d GetGenerationXAxis(QuanelinElementDto element)
         {
-            return UseStrictStructuralGeometryPlacement(element) ? GetRevitFamilyXAxis(element) : GetElementXAxis(element);
+            return UseStrictStructuralGeometryPlacement(element) ? GetHierarchyXAxis(element) : GetElementXAxis(element);
         }
 
         private static Vector3d GetGenerationYAxis(QuanelinElementDto element)
@@ -3507,7 +3505,7 @@ namespace DalvaLia.Services
 
         private static Vector3d GetGenerationZAxis(QuanelinElementDto element)
         {
-            return UseStrictStructuralGeometryPlacement(element) ? GetRevitFamilyZAxis(element) : GetElementZAxis(element);
+            return UseStrictStructuralGeometryPlacement(element) ? GetHierarchyZAxis(element) : GetElementZAxis(element);
         }
 
         private static Point3d GetElementOrigin(QuanelinElementDto element)
