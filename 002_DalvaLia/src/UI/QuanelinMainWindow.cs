@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -1668,9 +1669,9 @@ namespace DalvaLia.UI
 
                 // The email from the session is preferred over the typed username when it is
                 // stored for next time.
-                string loginToken = !string.IsNullOrWhiteSpace(state.UserEmail) ? state.UserEmail : user;
+                string rememberedUser = !string.IsNullOrWhiteSpace(state.UserEmail) ? state.UserEmail : user;
                 // SSO passes no password, unlike the password login below.
-                QuanelinCredentialManager.PersistLoginPreferences(url, loginToken, rememberMe, null);
+                QuanelinCredentialManager.PersistLoginPreferences(url, rememberedUser, rememberMe, null);
                 QuanelinLogger.Info("DalvaLia SSO completed. User=" + state.UserEmail + "; Tenant=" + state.TenantName + "; Environment=" + state.EnvironmentName);
 
                 await FetchProjectsAsync(cancellationToken);
@@ -1888,9 +1889,9 @@ namespace DalvaLia.UI
             System.Threading.CancellationToken cancellationToken = BeginUiOperation("Checking building access...", true);
             try
             {
-                Quanelin.Core.Services.AccessBuildingConfigService accessConfig = new Quanelin.Core.Services.AccessBuildingConfigService();
+                Quanelin.Core.Services.AccessBuildingConfigService accessConfigService = new Quanelin.Core.Services.AccessBuildingConfigService();
                 Quanelin.Core.Models.AppConfig.AccessBuildingAuthorizationResult accessResult =
-                    await accessConfig.EvaluateAccessAsync(state.Auth);
+                    await accessConfigService.EvaluateAccessAsync(state.Auth);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 QuanelinLogger.Info(
@@ -2111,8 +2112,7 @@ namespace DalvaLia.UI
             QuanelinRuntimeState state = QuanelinRuntimeState.Current;
             // The building is looked up by the selected id, ignoring case. No match gives null,
             // which is reported after the busy state starts.
-            QuanelinBuildingDto building = System.Linq.Enumerable.FirstOrDefault(
-                state.Buildings,
+            QuanelinBuildingDto building = state.Buildings.FirstOrDefault(
                 b => string.Equals(b.BuildingId, state.SelectedBuildingId, StringComparison.OrdinalIgnoreCase));
 
             System.Threading.CancellationToken cancellationToken = BeginUiOperation("Preparing QUANELIN building generation...", true);
@@ -2207,9 +2207,9 @@ namespace DalvaLia.UI
 
                 // RunScript is synchronous here. A false return means the host refused the
                 // command, which is treated as a failure.
-                bool scheduled = RunRhinoCommand("_QuanelinGenerateModel");
+                bool accepted = RunRhinoCommand("_QuanelinGenerateModel");
                 cancellationToken.ThrowIfCancellationRequested();
-                if (!scheduled)
+                if (!accepted)
                 {
                     throw new InvalidOperationException("Rhino did not accept the QUANELIN building generation command.");
                 }
@@ -2330,9 +2330,9 @@ namespace DalvaLia.UI
                     "; SiteModelId=" + state.SelectedModelId +
                     "; SourceKind=" + (state.CurrentModel == null ? null : state.CurrentModel.SourceKind));
 
-                bool scheduled = RunRhinoCommand("_QuanelinGenerateModel");
+                bool accepted = RunRhinoCommand("_QuanelinGenerateModel");
                 cancellationToken.ThrowIfCancellationRequested();
-                if (!scheduled)
+                if (!accepted)
                 {
                     throw new InvalidOperationException("Rhino did not accept the QUANELIN model generation command.");
                 }
